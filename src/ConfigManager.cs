@@ -1,6 +1,10 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
+using Microsoft.Win32;
 
 namespace PrintBridge.Enterprise
 {
@@ -55,6 +59,90 @@ namespace PrintBridge.Enterprise
                 new WatchedFolderEntry("PARLEY",     @"C:\TicketsVirtuales\PARLEY"),
                 new WatchedFolderEntry("PARLEY-PRO", @"C:\TicketsVirtuales\PARLEY-PRO")
             };
+        }
+    }
+
+    public static class ConfigManager
+    {
+        private static readonly object SaveLock = new object();
+        private static AppSettings _current;
+
+        // Se carga una sola vez; asignar null obliga a releerlo de disco.
+        public static AppSettings Current
+        {
+            get { if (_current == null) _current = Load(); return _current; }
+            set { _current = value; }
+        }
+
+        private static string SettingsFile
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrintBridgeEnterprise",
+                    Program.IsPilot ? "settings_piloto.dat" : "settings.dat");
+            }
+        }
+
+        private static AppSettings Load()
+        {
+            try
+            {
+                if (!File.Exists(SettingsFile)) return new AppSettings();
+                XDocument doc = XDocument.Load(SettingsFile);
+                AppSettings settings;
+                using (var reader = doc.CreateReader())
+                    settings = (AppSettings)new XmlSerializer(typeof(AppSettings)).Deserialize(reader);
+                // XmlSerializer agrega las carpetas guardadas a las predeterminadas del constructor: conservar solo las guardadas.
+                XElement saved = doc.Root.Element("WatchedFolders");
+                if (saved != null && settings.WatchedFolders != null)
+                    settings.WatchedFolders.RemoveRange(0, settings.WatchedFolders.Count - saved.Elements().Count());
+                return settings;
+            }
+            catch { return new AppSettings(); }
+        }
+
+        public static void Save(AppSettings settings = null)
+        {
+            string error;
+            TrySave(settings, out error);
+        }
+
+        public static bool TrySave(AppSettings settings, out string error)
+        {
+            error = null;
+            settings = settings ?? Current;
+            try
+            {
+                lock (SaveLock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+                    string temp = SettingsFile + ".tmp";
+                    using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+                        new XmlSerializer(typeof(AppSettings)).Serialize(stream, settings);
+                    if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
+                    File.Move(temp, SettingsFile);
+                }
+                if (!Program.IsPilot) ApplyLaunchWithWindows(settings.LaunchWithWindows);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return false;
+            }
+        }
+
+        private static void ApplyLaunchWithWindows(bool enabled)
+        {
+            try
+            {
+                using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    if (enabled) run.SetValue("PrintBridgeEnterprise", "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\"");
+                    else run.DeleteValue("PrintBridgeEnterprise", false);
+                }
+            }
+            catch { }
         }
     }
 }
