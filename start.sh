@@ -15,4 +15,6 @@ if [ -z "$DISPLAY" ]; then
     Xvfb :99 -screen 0 1280x800x24 -nolisten tcp & sleep 1
 fi
 command -v trayer >/dev/null && { trayer --edge top --align right --widthtype request --height 24 & }
-mono bin/Debug/net48/PrintBridge.exe "$@"
+app=$PWD/bin/Debug/net48/PrintBridge.exe
+cd /tmp  # las rutas C:\... de Windows quedan fuera del repositorio
+mono "$app" "$@"

@@ -1349,6 +1349,7 @@ namespace PrintBridge.Enterprise
                 item.SubItems.Add(ticket.Anulado ? "❌ ANULADO" : "🟢 Sincronizado");
                 item.SubItems.Add(Path.GetFileName(ticket.FilePath));
                 item.Tag = ticket;
+                if (ticket.Anulado) item.ForeColor = Color.FromArgb(239, 68, 68);
 
                 lvLiveLog.Items.Insert(0, item);
                 if (lvLiveLog.Items.Count > 100)

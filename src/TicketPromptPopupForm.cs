@@ -42,7 +42,7 @@ namespace PrintBridge.Enterprise
             btnClose.ForeColor = Color.FromArgb(239, 68, 68);
             btnClose.Click += (s, e) => Close();
 
-            if (ConfigManager.Current.PrintMode == "Ask")
+            if (ConfigManager.Current.PrintMode == "Ask" && !Program.IsPilot)
                 AddButton("🖨️ Imprimir", Color.FromArgb(14, 165, 233), new Rectangle(10, 78, 135, 32)).Click += (s, e) => Print();
             AddButton("📱 WhatsApp", Color.FromArgb(16, 185, 129), new Rectangle(155, 78, 135, 32)).Click += (s, e) => CopyImage();
         }

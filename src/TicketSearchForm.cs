@@ -63,7 +63,11 @@ namespace PrintBridge.Enterprise
             Button btnVoid = MakeButton("❌ Anular", Color.FromArgb(220, 38, 38), 236, 100);
             btnVoid.Click += OnVoidClicked;
             lblStatus = new Label { Location = new Point(350, 14), AutoSize = true, ForeColor = Color.FromArgb(148, 163, 184) };
-            pnlBottom.Controls.AddRange(new Control[] { btnView, btnReprint, btnVoid, lblStatus });
+            Button btnClose = MakeButton("Cerrar", Color.FromArgb(51, 65, 85), 655, 100);
+            btnClose.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            btnClose.DialogResult = DialogResult.Cancel;
+            CancelButton = btnClose;
+            pnlBottom.Controls.AddRange(new Control[] { btnView, btnReprint, btnVoid, lblStatus, btnClose });
             Controls.Add(pnlBottom);
         }
 
