@@ -5,9 +5,10 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using PrintBridge.Enterprise;
 using Xunit;
 
-namespace PrintBridge.Enterprise.Tests
+namespace PrintBridge.Tests
 {
     [Collection("Serial")]
     public class CloudAndUpdateTests : IDisposable

@@ -1,9 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using PrintBridge.Enterprise;
 using Xunit;
 
-namespace PrintBridge.Enterprise.Tests
+namespace PrintBridge.Tests
 {
     // Usa el sustituto stubs/winspool (libwinspool.Drv.so en LD_LIBRARY_PATH).
     [Collection("Serial")]

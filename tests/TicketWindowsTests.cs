@@ -1,8 +1,9 @@
 using System;
 using System.IO;
+using PrintBridge.Enterprise;
 using Xunit;
 
-namespace PrintBridge.Enterprise.Tests
+namespace PrintBridge.Tests
 {
     [Collection("Serial")]
     public class TicketWindowsTests : IDisposable
