@@ -18,16 +18,12 @@ namespace PrintBridge.Enterprise
 
     public static class DailyStatsHelper
     {
-        // Lee el histórico de hoy (HistoryRoot\yyyy-MM-dd\SISTEMA\): tickets .txt y anulados .anulado.
-        public static DailySummary GetTodaySummary()
+        // Tickets archivados en un día del histórico (HistoryRoot\yyyy-MM-dd\SISTEMA\): .txt y anulados .anulado.
+        public static List<TicketInfo> ReadHistoryDay(string dayDir)
         {
-            DailySummary summary = new DailySummary();
-            string todayDir = Path.Combine(ConfigManager.Current.HistoryRootPath, DateTime.Now.ToString("yyyy-MM-dd"));
-            if (!Directory.Exists(todayDir)) return summary;
-
             List<TicketInfo> tickets = new List<TicketInfo>();
-            HashSet<string> voided = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string dir in Directory.GetDirectories(todayDir))
+            if (!Directory.Exists(dayDir)) return tickets;
+            foreach (string dir in Directory.GetDirectories(dayDir))
             {
                 string systemName = Path.GetFileName(dir);
                 if (systemName.Equals("Reportes", StringComparison.OrdinalIgnoreCase)) continue;
@@ -35,15 +31,23 @@ namespace PrintBridge.Enterprise
                 files.AddRange(Directory.GetFiles(dir, "*.anulado"));
                 foreach (string file in files)
                 {
-                    try
-                    {
-                        TicketInfo t = TicketParser.ParseFile(file, systemName);
-                        if (t.EsReporte || TicketCaptureGuard.InvalidReason(t) != null) continue;
-                        tickets.Add(t);
-                        if (t.Anulado) voided.Add(t.Sistema + "|" + t.Serial);
-                    }
+                    try { tickets.Add(TicketParser.ParseFile(file, systemName)); }
                     catch { } // imágenes anuladas (.jpg.anulado) y archivos ilegibles no son tickets
                 }
+            }
+            return tickets;
+        }
+
+        public static DailySummary GetTodaySummary()
+        {
+            DailySummary summary = new DailySummary();
+            List<TicketInfo> tickets = new List<TicketInfo>();
+            HashSet<string> voided = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (TicketInfo t in ReadHistoryDay(Path.Combine(ConfigManager.Current.HistoryRootPath, DateTime.Now.ToString("yyyy-MM-dd"))))
+            {
+                if (t.EsReporte || TicketCaptureGuard.InvalidReason(t) != null) continue;
+                tickets.Add(t);
+                if (t.Anulado) voided.Add(t.Sistema + "|" + t.Serial);
             }
 
             // Una copia anulada del mismo ticket (anulación desde el POS) saca al original del cuadre.

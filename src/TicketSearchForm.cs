@@ -105,25 +105,11 @@ namespace PrintBridge.Enterprise
                 : Directory.Exists(root) ? Directory.GetDirectories(root) : new string[0];
             foreach (string day in days)
             {
-                if (!Directory.Exists(day)) continue;
-                foreach (string dir in Directory.GetDirectories(day))
+                foreach (TicketInfo t in DailyStatsHelper.ReadHistoryDay(day))
                 {
-                    string systemName = Path.GetFileName(dir);
-                    if (systemName.Equals("Reportes", StringComparison.OrdinalIgnoreCase)) continue;
-                    List<string> files = new List<string>(Directory.GetFiles(dir, "*.txt"));
-                    files.AddRange(Directory.GetFiles(dir, "*.anulado"));
-                    foreach (string file in files)
-                    {
-                        if (file.EndsWith(".jpg.anulado", StringComparison.OrdinalIgnoreCase)) continue;
-                        try
-                        {
-                            TicketInfo t = TicketParser.ParseFile(file, systemName);
-                            if (t.Serial.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                t.Contenido.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
-                                found.Add(t);
-                        }
-                        catch { } // archivos ilegibles no son tickets
-                    }
+                    if (t.Serial.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        t.Contenido.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+                        found.Add(t);
                 }
             }
             found.Sort((a, b) => string.CompareOrdinal(FolderDate(b) + " " + b.Hora, FolderDate(a) + " " + a.Hora));
