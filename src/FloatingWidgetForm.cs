@@ -419,6 +419,7 @@ namespace PrintBridge.Enterprise
                 // Actualizar lista solo en modo expandido
                 if (!isMiniMode)
                 {
+                    string selectedPath = lvTickets.SelectedItems.Count > 0 ? (lvTickets.SelectedItems[0].Tag as TicketInfo)?.FilePath : null;
                     lvTickets.BeginUpdate();
                     lvTickets.Items.Clear();
 
@@ -435,6 +436,7 @@ namespace PrintBridge.Enterprise
                             li.ForeColor = Color.FromArgb(239, 68, 68);
 
                         lvTickets.Items.Add(li);
+                        li.Selected = t.FilePath == selectedPath;
                     }
                     lvTickets.EndUpdate();
                 }

@@ -64,7 +64,6 @@ namespace PrintBridge.Enterprise
             btnVoid.Click += OnVoidClicked;
             lblStatus = new Label { Location = new Point(350, 14), AutoSize = true, ForeColor = Color.FromArgb(148, 163, 184) };
             Button btnClose = MakeButton("Cerrar", Color.FromArgb(51, 65, 85), 655, 100);
-            btnClose.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnClose.DialogResult = DialogResult.Cancel;
             CancelButton = btnClose;
             pnlBottom.Controls.AddRange(new Control[] { btnView, btnReprint, btnVoid, lblStatus, btnClose });

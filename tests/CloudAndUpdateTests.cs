@@ -55,6 +55,14 @@ namespace PrintBridge.Tests
         }
 
         [Fact]
+        public void ShippedConfigNamesServerTokenAndFeed()
+        {
+            var settings = System.Configuration.ConfigurationManager.OpenExeConfiguration(typeof(UpdateService).Assembly.Location).AppSettings.Settings;
+            foreach (string key in new[] { "ServerUrl", "ApiToken", "UpdateFeedUrl" })
+                Assert.False(string.IsNullOrEmpty(settings[key]?.Value), key);
+        }
+
+        [Fact]
         public void FindNewReleaseReturnsOnlyNewerVersion()
         {
             Feed("2.7.4", "ab12");
