@@ -102,6 +102,7 @@ namespace PrintBridge.Enterprise
                     string todayUrl = Path.Combine(historyRoot, todayStr);
                     if (!Directory.Exists(todayUrl)) return;
 
+                    bool allSynced = true;
                     string[] dirs = Directory.GetDirectories(todayUrl);
                     foreach (string dir in dirs)
                     {
@@ -111,15 +112,19 @@ namespace PrintBridge.Enterprise
                         string[] files = Directory.GetFiles(dir, "*.txt");
                         foreach (string file in files)
                         {
-                            TicketInfo t = TicketParser.ParseFile(file, sysName);
-                            if (!t.EsReporte && !TicketParser.IsReport(t.Contenido))
+                            try
                             {
-                                SyncSingleTicketDirect(t);
-                                Thread.Sleep(50); // Pequeña pausa para no saturar el servidor
+                                TicketInfo t = TicketParser.ParseFile(file, sysName);
+                                if (!t.EsReporte && !TicketParser.IsReport(t.Contenido))
+                                {
+                                    if (!SyncSingleTicketDirect(t)) allSynced = false;
+                                    Thread.Sleep(50); // Pequeña pausa para no saturar el servidor
+                                }
                             }
+                            catch { } // Un archivo ilegible no detiene la subida de los demás
                         }
                     }
-                    SetOnlineState(true);
+                    if (allSynced) SetOnlineState(true);
                 } catch { }
             });
         }
@@ -129,13 +134,12 @@ namespace PrintBridge.Enterprise
             FlushQueue();
         }
 
-        private static bool _isFlushing = false;
+        private static int _isFlushing = 0;
 
         public static void FlushQueue()
         {
             if (Program.IsPilot) return;
-            if (_isFlushing) return; // Evita sincronizaciones duplicadas simultáneas
-            _isFlushing = true;
+            if (Interlocked.CompareExchange(ref _isFlushing, 1, 0) != 0) return; // Evita sincronizaciones duplicadas simultáneas
 
             try
             {
@@ -186,7 +190,7 @@ namespace PrintBridge.Enterprise
             }
             finally
             {
-                _isFlushing = false;
+                Interlocked.Exchange(ref _isFlushing, 0);
             }
         }
 
@@ -354,8 +358,12 @@ namespace PrintBridge.Enterprise
                                 string sys = parts[1];
                                 if (File.Exists(fp))
                                 {
-                                    TicketInfo t = TicketParser.ParseFile(fp, sys);
-                                    PendingQueue.Enqueue(t);
+                                    try
+                                    {
+                                        TicketInfo t = TicketParser.ParseFile(fp, sys);
+                                        PendingQueue.Enqueue(t);
+                                    }
+                                    catch { } // Un ticket ilegible no descarta el resto de la cola
                                 }
                             }
                         }

@@ -98,7 +98,12 @@ namespace PrintBridge.Enterprise
                     settings.WatchedFolders.RemoveRange(0, settings.WatchedFolders.Count - saved.Elements().Count());
                 return settings;
             }
-            catch { return new AppSettings(); }
+            catch
+            {
+                // Se conserva el archivo ilegible: el próximo guardado lo reemplaza por los valores por defecto.
+                try { File.Copy(SettingsFile, SettingsFile + ".ilegible", true); } catch { }
+                return new AppSettings();
+            }
         }
 
         public static void Save(AppSettings settings = null)

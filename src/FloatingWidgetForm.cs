@@ -211,8 +211,8 @@ namespace PrintBridge.Enterprise
             lvTickets.DoubleClick += (s, e) => {
                 if (lvTickets.SelectedItems.Count > 0 && lvTickets.SelectedItems[0].Tag is TicketInfo t)
                 {
-                    TicketViewerForm viewer = new TicketViewerForm(t);
-                    viewer.ShowDialog(this);
+                    using (TicketViewerForm viewer = new TicketViewerForm(t))
+                        viewer.ShowDialog(this);
                 }
             };
             Controls.Add(lvTickets);
@@ -256,8 +256,8 @@ namespace PrintBridge.Enterprise
                 if (lvTickets.SelectedItems.Count == 0) { MessageBox.Show("Seleccione un ticket para ver sus detalles.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 if (lvTickets.SelectedItems[0].Tag is TicketInfo t)
                 {
-                    TicketViewerForm viewer = new TicketViewerForm(t);
-                    viewer.ShowDialog(this);
+                    using (TicketViewerForm viewer = new TicketViewerForm(t))
+                        viewer.ShowDialog(this);
                 }
             };
 
@@ -386,8 +386,8 @@ namespace PrintBridge.Enterprise
 
         private void OpenSearch()
         {
-            TicketSearchForm searchForm = new TicketSearchForm();
-            searchForm.ShowDialog(this);
+            using (TicketSearchForm searchForm = new TicketSearchForm())
+                searchForm.ShowDialog(this);
             RefreshData();
         }
 
@@ -488,6 +488,11 @@ namespace PrintBridge.Enterprise
             }
 
             if (!(lvTickets.SelectedItems[0].Tag is TicketInfo t)) return;
+            if (t.Anulado)
+            {
+                MessageBox.Show("El ticket ya está anulado.", "Anulación", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
 
             var result = MessageBox.Show($"¿Está seguro de ANULAR el ticket #{t.Serial} de {t.Sistema}?", "Confirmar Anulación", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (result == DialogResult.Yes)
@@ -513,6 +518,10 @@ namespace PrintBridge.Enterprise
 
                         MessageBox.Show("Ticket marcado como ANULADO en el sistema y en la nube.", "Anulado", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         RefreshData();
+                    }
+                    else
+                    {
+                        MessageBox.Show("No se encontró el archivo del ticket en el historial; no se anuló.", "Anulación", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 }
                 catch (Exception ex)

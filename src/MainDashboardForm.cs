@@ -26,6 +26,7 @@ namespace PrintBridge.Enterprise
             InitializeTray();
 
             // Start Services
+            CreateHandle(); // Los avisos del vigilante llegan por BeginInvoke aunque la ventana aún no se haya mostrado
             CargarTicketsDeHoy();
             FolderWatcherService.OnTicketProcessed += OnTicketProcessedThreadSafe;
             FolderWatcherService.OnLogMessage += OnLogMessageThreadSafe;
@@ -71,8 +72,8 @@ namespace PrintBridge.Enterprise
                 }
                 else if (e.KeyCode == Keys.F3 || (e.Control && e.KeyCode == Keys.F))
                 {
-                    TicketSearchForm searchForm = new TicketSearchForm();
-                    searchForm.ShowDialog(this);
+                    using (TicketSearchForm searchForm = new TicketSearchForm())
+                        searchForm.ShowDialog(this);
                     CargarTicketsDeHoy(); // Refrescar si reimprimió o eliminó
                 }
             };
@@ -209,8 +210,8 @@ namespace PrintBridge.Enterprise
             Button btnDaily = CreateToolbarButton("📊 Cuadre de Caja", Color.FromArgb(14, 165, 233), 15);
             btnDaily.Click += (s, e) =>
             {
-                DailyReportForm rep = new DailyReportForm();
-                rep.ShowDialog(this);
+                using (DailyReportForm rep = new DailyReportForm())
+                    rep.ShowDialog(this);
             };
 
             Button btnWidget = CreateToolbarButton("📋 Widget Flotante", Color.FromArgb(16, 185, 129), 155);
@@ -251,8 +252,8 @@ namespace PrintBridge.Enterprise
             Button btnSearch = CreateToolbarButton("🔍 Buscar Ticket", Color.FromArgb(245, 158, 11), 715);
             btnSearch.Click += (s, e) =>
             {
-                TicketSearchForm searchForm = new TicketSearchForm();
-                searchForm.ShowDialog(this);
+                using (TicketSearchForm searchForm = new TicketSearchForm())
+                    searchForm.ShowDialog(this);
                 CargarTicketsDeHoy(); // Refrescar si reimprimió o eliminó
                 if (widgetForm != null && !widgetForm.IsDisposed)
                     widgetForm.RefreshData();
@@ -400,7 +401,7 @@ namespace PrintBridge.Enterprise
             CargarImpresoras();
             cmbPrinters.SelectedIndexChanged += (s, e) =>
             {
-                ConfigManager.Current.PhysicalPrinter = cmbPrinters.SelectedItem != null ? cmbPrinters.SelectedItem.ToString() : "";
+                ConfigManager.Current.PhysicalPrinter = cmbPrinters.SelectedIndex > 0 ? cmbPrinters.SelectedItem.ToString() : "";
                 ConfigManager.Save();
             };
 
@@ -492,8 +493,8 @@ namespace PrintBridge.Enterprise
             btnSearchInFeed.FlatAppearance.BorderSize = 0;
             btnSearchInFeed.Click += (s, e) =>
             {
-                TicketSearchForm searchForm = new TicketSearchForm();
-                searchForm.ShowDialog(this);
+                using (TicketSearchForm searchForm = new TicketSearchForm())
+                    searchForm.ShowDialog(this);
                 CargarTicketsDeHoy(); // Refrescar si reimprimió o eliminó
             };
             pnlBody.Controls.Add(btnSearchInFeed);
@@ -525,8 +526,8 @@ namespace PrintBridge.Enterprise
                     TicketInfo tkt = lvLiveLog.SelectedItems[0].Tag as TicketInfo;
                     if (tkt != null)
                     {
-                        TicketViewerForm viewer = new TicketViewerForm(tkt);
-                        viewer.ShowDialog(this);
+                        using (TicketViewerForm viewer = new TicketViewerForm(tkt))
+                            viewer.ShowDialog(this);
                     }
                 }
             };
@@ -567,8 +568,8 @@ namespace PrintBridge.Enterprise
                     TicketInfo tkt = lvLiveLog.SelectedItems[0].Tag as TicketInfo;
                     if (tkt != null)
                     {
-                        TicketViewerForm viewer = new TicketViewerForm(tkt);
-                        viewer.ShowDialog(this);
+                        using (TicketViewerForm viewer = new TicketViewerForm(tkt))
+                            viewer.ShowDialog(this);
                     }
                 }
                 else
@@ -635,8 +636,8 @@ namespace PrintBridge.Enterprise
                     TicketInfo tkt = lvLiveLog.SelectedItems[0].Tag as TicketInfo;
                     if (tkt != null)
                     {
-                        TicketViewerForm viewer = new TicketViewerForm(tkt);
-                        viewer.ShowDialog(this);
+                        using (TicketViewerForm viewer = new TicketViewerForm(tkt))
+                            viewer.ShowDialog(this);
                     }
                 }
             });
@@ -783,12 +784,12 @@ namespace PrintBridge.Enterprise
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add("🔍 Buscar Ticket (Cualquier Fecha)", null, (s, e) =>
             {
-                TicketSearchForm form = new TicketSearchForm();
-                form.ShowDialog();
+                using (TicketSearchForm form = new TicketSearchForm())
+                    form.ShowDialog();
             });
             trayMenu.Items.Add("📊 Abrir Panel de Control", null, (s, e) => { this.Show(); this.WindowState = FormWindowState.Normal; this.BringToFront(); });
-            trayMenu.Items.Add("📋 Mostrar Widget Flotante", null, (s, e) => { if (widgetForm != null) widgetForm.Show(); });
-            trayMenu.Items.Add("💰 Cuadre del Día", null, (s, e) => { new DailyReportForm().ShowDialog(); });
+            trayMenu.Items.Add("📋 Mostrar Widget Flotante", null, (s, e) => { if (widgetForm == null || widgetForm.IsDisposed) widgetForm = new FloatingWidgetForm(); widgetForm.Show(); });
+            trayMenu.Items.Add("💰 Cuadre del Día", null, (s, e) => { using (DailyReportForm rep = new DailyReportForm()) rep.ShowDialog(); });
             trayMenu.Items.Add("🔄 Forzar Sincronización", null, (s, e) => { CloudSyncService.ForceSyncAllToday(ConfigManager.Current.HistoryRootPath); });
             trayMenu.Items.Add("⬆️ Comprobar actualizaciones (F8)", null, (s, e) => { BeginUpdateCheck(true); });
             trayMenu.Items.Add(new ToolStripSeparator());
@@ -1238,8 +1239,10 @@ namespace PrintBridge.Enterprise
                 MessageBox.Show("Configure una impresora física primero.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            RawPrinterHelper.SendStringToPrinter(printer, t.Contenido, ConfigManager.Current.CutPaperEnabled, "Reimpresion " + t.Serial);
-            MessageBox.Show("Ticket enviado a la impresora.", "Reimpresión", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (RawPrinterHelper.SendStringToPrinter(printer, t.Contenido, ConfigManager.Current.CutPaperEnabled, "Reimpresion " + t.Serial))
+                MessageBox.Show("Ticket enviado a la impresora.", "Reimpresión", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                MessageBox.Show("No se pudo enviar el ticket a la impresora " + printer + ".", "Reimpresión", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private void OnLiveVoid(object sender, EventArgs e)
@@ -1253,6 +1256,11 @@ namespace PrintBridge.Enterprise
             ListViewItem item = lvLiveLog.SelectedItems[0];
             TicketInfo t = item.Tag as TicketInfo;
             if (t == null) return;
+            if (t.Anulado)
+            {
+                MessageBox.Show("El ticket ya está anulado.", "Anulación", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
 
             string cur = t.Moneda == "USD" ? "$" : "Bs";
             if (MessageBox.Show(string.Format("¿Desea ANULAR el ticket #{0} de {1} por {2:N2} {3}?\n\nAl anularlo, se descontará automáticamente del Cuadre de Caja y del Servidor Web.",
@@ -1308,26 +1316,29 @@ namespace PrintBridge.Enterprise
                 {
                     if (t != null)
                     {
-                        if (!t.Anulado)
-                        {
-                            t.Anulado = true;
-                            CloudSyncService.EnqueueTicket(t);
-                        }
                         if (File.Exists(t.FilePath))
                         {
-                            try { File.Delete(t.FilePath); } catch { }
+                            File.Delete(t.FilePath);
                             string imgPath = Path.ChangeExtension(t.FilePath, ".jpg");
                             if (File.Exists(imgPath))
                             {
                                 try { File.Delete(imgPath); } catch { }
                             }
                         }
+                        if (!t.Anulado)
+                        {
+                            t.Anulado = true;
+                            CloudSyncService.EnqueueTicket(t);
+                        }
                     }
                     lvLiveLog.Items.Remove(item);
                     if (widgetForm != null && !widgetForm.IsDisposed)
                         widgetForm.RefreshData();
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Error al eliminar el archivo: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 

@@ -393,9 +393,12 @@ namespace PrintBridge.Enterprise
                 if (totalGenMatch.Success)
                 {
                     extractedTotal = ParseAmount(totalGenMatch.Groups[1].Value);
-                    if (Regex.IsMatch(ln, @"(?i)\$|USD")) currency = "USD";
-                    else if (Regex.IsMatch(ln, @"(?i)BS")) currency = "BS";
-                    return Tuple.Create(extractedTotal, currency);
+                    if (extractedTotal > 0)
+                    {
+                        if (Regex.IsMatch(ln, @"(?i)\$|USD")) currency = "USD";
+                        else if (Regex.IsMatch(ln, @"(?i)BS")) currency = "BS";
+                        return Tuple.Create(extractedTotal, currency);
+                    }
                 }
 
                 // General total markers, including vendor variants such as

@@ -61,7 +61,7 @@ public static class HttpBridgeService {
    client.ReceiveTimeout=5000;client.SendTimeout=5000;
    var remote=client.Client.RemoteEndPoint as IPEndPoint;
    if(remote==null||!IPAddress.IsLoopback(remote.Address))return;
-   using(var s=client.GetStream()) {
+   using(var s=client.GetStream()) { try {
     byte[] h=ReadHeaders(s,MaxHeader);int hend=FindEnd(h);if(hend<0)return;
     string raw=Encoding.ASCII.GetString(h,0,hend);string[] lines=raw.Split(new[]{"\r\n"},StringSplitOptions.None);
     if(lines.Length<2)return;string[] first=lines[0].Split(' ');if(first.Length!=3||!first[2].StartsWith("HTTP/1."))return;
@@ -96,6 +96,7 @@ public static class HttpBridgeService {
     if(info==null){Reply(s,422,Error("No se pudo validar el ticket"),origin);return;}
     var reply=new StringBuilder("{\"success\":true,\"serial\":\"");reply.Append(Escape(info.Serial)).Append("\",\"sistema\":\"").Append(Escape(info.Sistema)).Append("\",\"moneda\":\"").Append(Escape(info.Moneda)).Append("\",\"monto\":").Append(info.MontoTotal.ToString("F2",CultureInfo.InvariantCulture)).Append('}');
     Reply(s,200,reply.ToString(),origin);
+   } catch(Exception) { Reply(s,400,Error("Solicitud no valida"),null); } // antes de cerrar el flujo, que cierra el socket
    }
    } catch(Exception) { try { if(client.Connected) Reply(client.GetStream(),400,Error("Solicitud no valida"),null); } catch { } }
   }

@@ -72,9 +72,10 @@ namespace PrintBridge.Enterprise {
             }
 
             // Detecta binario RAW/ESC/POS: si aparece un NUL, graficos raster o demasiados bytes no imprimibles.
+            // El byte de parametro de los comandos que se omiten abajo (ESC a/!/E/3/d, GS !/V) no cuenta.
             if(!utf16Le && !utf16Be) {
                 int nul=0, control=0, escStar=0;
-                for(int i=0;i<data.Length;i++){ byte b=data[i]; if(b==0) nul++; if(b<32 && b!=9 && b!=10 && b!=13 && b!=27 && b!=29) control++; if(i+1<data.Length && b==27 && data[i+1]==42) escStar++; if(i+2<data.Length && b==29 && data[i+1]==118 && data[i+2]==48) escStar++; }
+                for(int i=0;i<data.Length;i++){ byte b=data[i]; bool param=i>=2 && ((data[i-2]==27 && "a!E3d".IndexOf((char)data[i-1])>=0) || (data[i-2]==29 && "!V".IndexOf((char)data[i-1])>=0)); if(b==0 && !param) nul++; if(b<32 && !param && b!=9 && b!=10 && b!=13 && b!=27 && b!=29) control++; if(i+1<data.Length && b==27 && data[i+1]==42) escStar++; if(i+2<data.Length && b==29 && data[i+1]==118 && data[i+2]==48) escStar++; }
                 if(nul>0 || control>Math.Max(10,data.Length/25) || escStar>0) throw new InvalidDataException("Captura binaria o raster detectada. No se puede reconstruir el ticket sin texto original.");
             }
             string text;

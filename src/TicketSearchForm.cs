@@ -157,7 +157,9 @@ namespace PrintBridge.Enterprise
         private void ViewSelected()
         {
             TicketInfo t = Selected("ver");
-            if (t != null) new TicketViewerForm(t).ShowDialog(this);
+            if (t != null)
+                using (TicketViewerForm viewer = new TicketViewerForm(t))
+                    viewer.ShowDialog(this);
         }
 
         private void OnReprintClicked(object sender, EventArgs e)
@@ -195,7 +197,11 @@ namespace PrintBridge.Enterprise
             if (MessageBox.Show(this, "¿Está seguro de ANULAR el ticket #" + t.Serial + " de " + t.Sistema + "?", "Confirmar Anulación", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try
             {
-                if (!File.Exists(t.FilePath)) return;
+                if (!File.Exists(t.FilePath))
+                {
+                    MessageBox.Show(this, "No se encontró el archivo del ticket en el historial; no se anuló.", "Anulación", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
                 string voidedPath = t.FilePath + ".anulado";
                 File.Move(t.FilePath, voidedPath);
                 string imgPath = Path.ChangeExtension(t.FilePath, ".jpg");

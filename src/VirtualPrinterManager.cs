@@ -294,7 +294,8 @@ namespace PrintBridge.Enterprise
 
             using (FileStream fs = new FileStream(batPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                byte[] content = Encoding.Default.GetBytes(bat.ToString());
+                // cmd.exe lee el .bat en la página de códigos OEM (no ANSI): así llegan bien los acentos.
+                byte[] content = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage).GetBytes(bat.ToString());
                 fs.Write(content, 0, content.Length);
             }
 
@@ -306,17 +307,23 @@ namespace PrintBridge.Enterprise
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
+            bool finished = true;
             try
             {
-                using (Process p = Process.Start(startInfo)) { p.WaitForExit(15000); }
+                using (Process p = Process.Start(startInfo)) { finished = p.WaitForExit(15000); }
+            }
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            {
+                throw; // UAC rechazado: no se instaló nada y el llamador no debe registrar ni anunciar la impresora
             }
             catch
             {
-                // UAC refused
+                // Otros fallos al lanzar el instalador
             }
             finally
             {
-                try { File.Delete(batPath); } catch { }
+                // Un lote que sigue ejecutándose no se borra: cmd.exe lo lee línea a línea.
+                if (finished) try { File.Delete(batPath); } catch { }
             }
         }
 

@@ -200,6 +200,7 @@ namespace PrintBridge.Tests
                 File.WriteAllText(Path.Combine(setup.Watch, "ticket.txt.anulado"), CaptureSetup.Ticket("500100", "20,00"));
                 TicketInfo t = setup.WaitRaised("500100");
                 Assert.True(t.Anulado);
+                Assert.Empty(Directory.GetFiles(Path.Combine(setup.Spool, "POS-80"))); // modo Auto: un anulado no se imprime
                 Assert.Contains("\"anulado\":1", FakeCloud.Main.WaitForPost("\"serial\":\"500100\""));
 
                 string historyGato = Path.Combine(setup.Today, "GATO");

@@ -52,6 +52,7 @@ namespace PrintBridge.Tests
             Assert.Equal(Tuple.Create(3.0, "USD"), TicketParser.ExtractAmountAndCurrency("TICKET: 1\nTOTAL: $ 3.00"));
             Assert.Equal(Tuple.Create(7.5, "BS"), TicketParser.ExtractAmountAndCurrency("TICKET: 1\nTOTAL TICKET BS:\n07,50"));
             Assert.Equal(Tuple.Create(12.0, "USD"), TicketParser.ExtractAmountAndCurrency("APUESTA: 12 USD"));
+            Assert.Equal(Tuple.Create(5.0, "BS"), TicketParser.ExtractAmountAndCurrency("TICKET: 1\nIMPORTE: 5,00\nTOTAL A PAGAR: 0,00"));
         }
 
         [Fact]
@@ -79,6 +80,7 @@ namespace PrintBridge.Tests
         {
             Assert.Equal("TICKET: 123456 TOTAL: 10,00 BS", TicketCaptureGuard.DecodePrinterText(Encoding.Unicode.GetBytes("TICKET: 123456 TOTAL: 10,00 BS")));
             Assert.Equal("HOLA\nMUNDO", TicketCaptureGuard.DecodePrinterText(Encoding.ASCII.GetBytes("\x1b@\x1b" + "a1HOLA\r\n\x1d!0MUNDO\x1dVA")));
+            Assert.Equal("HOLA\nMUNDO", TicketCaptureGuard.DecodePrinterText(Encoding.ASCII.GetBytes("\x1b" + "E\0\x1b" + "a\0HOLA\n\x1b" + "E\0MUNDO")));
         }
 
         [Fact]

@@ -382,8 +382,8 @@ namespace PrintBridge.Enterprise
                     info.FilePath = savedHistoryPath;
                 }
 
-                // 4. Imprimir inmediatamente en impresora térmica física si está en modo AUTO
-                if (!Program.IsPilot && ConfigManager.Current.PrintMode == "Auto" && !string.IsNullOrEmpty(ConfigManager.Current.PhysicalPrinter))
+                // 4. Imprimir inmediatamente en impresora térmica física si está en modo AUTO (nunca un ticket anulado)
+                if (!info.Anulado && !Program.IsPilot && ConfigManager.Current.PrintMode == "Auto" && !string.IsNullOrEmpty(ConfigManager.Current.PhysicalPrinter))
                 {
                     try
                     {
@@ -479,8 +479,8 @@ namespace PrintBridge.Enterprise
                     {
                         try
                         {
-                            RawPrinterHelper.SendStringToPrinter(finalPrinter, cleanContent, ConfigManager.Current.CutPaperEnabled, "Reporte Web " + sysName);
-                            Log("Reporte Web impreso en " + finalPrinter + " (" + sysName + ")");
+                            bool printed = RawPrinterHelper.SendStringToPrinter(finalPrinter, cleanContent, ConfigManager.Current.CutPaperEnabled, "Reporte Web " + sysName);
+                            Log((printed ? "Reporte Web impreso en " : "No se pudo imprimir el reporte web en ") + finalPrinter + " (" + sysName + ")");
                         }
                         catch (Exception ex) { Log("Error imprimiendo reporte web: " + ex.Message); }
                     }
@@ -557,8 +557,8 @@ namespace PrintBridge.Enterprise
                 {
                     try
                     {
-                        RawPrinterHelper.SendStringToPrinter(finalPrinter, info.Contenido, ConfigManager.Current.CutPaperEnabled, "Ticket Web " + info.Serial);
-                        Log("Impreso vía Chrome Web en " + finalPrinter + ": " + info.Serial);
+                        bool printed = RawPrinterHelper.SendStringToPrinter(finalPrinter, info.Contenido, ConfigManager.Current.CutPaperEnabled, "Ticket Web " + info.Serial);
+                        Log((printed ? "Impreso vía Chrome Web en " : "No se pudo imprimir el ticket web en ") + finalPrinter + ": " + info.Serial);
                     }
                     catch (Exception ex) { Log("Error imprimiendo ticket web en " + finalPrinter + ": " + ex.Message); }
                 }
