@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Management;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace PrintBridge.Enterprise
 {
@@ -43,7 +35,7 @@ namespace PrintBridge.Enterprise
                 string decimalPart = (parts.Length > 1) ? parts[1] : "0";
                 
                 double amt;
-                if (double.TryParse(integerPart + "." + decimalPart, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out amt))
+                if (double.TryParse(integerPart + "." + decimalPart, NumberStyles.Any, CultureInfo.InvariantCulture, out amt))
                 {
                     return amt;
                 }
@@ -52,7 +44,7 @@ namespace PrintBridge.Enterprise
             // Fallback: quitar todos los separadores y tratar como entero
             string intOnly = Regex.Replace(cleaned, @"[.,]", "");
             double parsedInt;
-            if (double.TryParse(intOnly, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out parsedInt))
+            if (double.TryParse(intOnly, NumberStyles.Any, CultureInfo.InvariantCulture, out parsedInt))
             {
                 return parsedInt;
             }
