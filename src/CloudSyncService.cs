@@ -99,11 +99,11 @@ namespace PrintBridge.Enterprise
             {
                 try {
                     string todayStr = DateTime.Now.ToString("yyyy-MM-dd");
-                    string todayUrl = Path.Combine(historyRoot, todayStr);
-                    if (!Directory.Exists(todayUrl)) return;
+                    string todayDir = Path.Combine(historyRoot, todayStr);
+                    if (!Directory.Exists(todayDir)) return;
 
                     bool allSynced = true;
-                    string[] dirs = Directory.GetDirectories(todayUrl);
+                    string[] dirs = Directory.GetDirectories(todayDir);
                     foreach (string dir in dirs)
                     {
                         string sysName = Path.GetFileName(dir);

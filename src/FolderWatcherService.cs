@@ -205,8 +205,8 @@ namespace PrintBridge.Enterprise
                                 try
                                 {
                                     string rawContent, invalidReason;
-                                    bool fileMissing;
-                                    if (!TicketCaptureGuard.TryReadStable(anulFile, out rawContent, out invalidReason, out fileMissing))
+                                    bool retry;
+                                    if (!TicketCaptureGuard.TryReadStable(anulFile, out rawContent, out invalidReason, out retry))
                                         continue;
                                     TicketInfo info = TicketParser.ParseContent(anulFile, systemNameFolder, rawContent);
                                     invalidReason = TicketCaptureGuard.InvalidReason(info);
@@ -245,8 +245,8 @@ namespace PrintBridge.Enterprise
                 try
                 {
                     string rawContent, invalidReason;
-                    bool fileMissing;
-                    if (!TicketCaptureGuard.TryReadStable(fullPath, out rawContent, out invalidReason, out fileMissing))
+                    bool retry;
+                    if (!TicketCaptureGuard.TryReadStable(fullPath, out rawContent, out invalidReason, out retry))
                         return;
                     TicketInfo info = TicketParser.ParseContent(fullPath, systemName, rawContent);
                     invalidReason = TicketCaptureGuard.InvalidReason(info);
@@ -294,10 +294,10 @@ namespace PrintBridge.Enterprise
             }
 
             string rawContent, invalidReason;
-            bool fileMissing;
-            if (!TicketCaptureGuard.TryReadStable(fullPath, out rawContent, out invalidReason, out fileMissing))
+            bool retry;
+            if (!TicketCaptureGuard.TryReadStable(fullPath, out rawContent, out invalidReason, out retry))
             {
-                if (!fileMissing)
+                if (!retry)
                 {
                     // La firma cambiará cuando el emisor termine de escribir.
                     // Marcarla evita spam si este mismo contenido incompleto

@@ -188,8 +188,7 @@ namespace PrintBridge.Enterprise
                 }
                 try
                 {
-                    string keyTmp = HttpBridgeService.GetChromePairingCode();
-                    Clipboard.SetText(keyTmp);
+                    Clipboard.SetText(HttpBridgeService.GetChromePairingCode());
                     MessageBox.Show(this, "Clave copiada al portapapeles. Abre la extension PrintBridge en Chrome, pega la clave en 'Vinculacion' y pulsa Guardar. No compartas esta clave con nadie.", "Vincular Chrome", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 catch
@@ -223,8 +222,8 @@ namespace PrintBridge.Enterprise
                 widgetForm.BringToFront();
             };
 
-            Button btnSyncManual = CreateToolbarButton("❌ Anular Ticket", Color.FromArgb(220, 38, 38), 295);
-            btnSyncManual.Click += OnLiveVoid;
+            Button btnVoid = CreateToolbarButton("❌ Anular Ticket", Color.FromArgb(220, 38, 38), 295);
+            btnVoid.Click += OnLiveVoid;
 
             Button btnSync = CreateToolbarButton("🔄 Sincronizar Hoy", Color.FromArgb(99, 102, 241), 435);
             btnSync.Click += (s, e) =>
@@ -261,7 +260,7 @@ namespace PrintBridge.Enterprise
 
             pnlHeaderBottom.Controls.Add(btnDaily);
             pnlHeaderBottom.Controls.Add(btnWidget);
-            pnlHeaderBottom.Controls.Add(btnSyncManual);
+            pnlHeaderBottom.Controls.Add(btnVoid);
             pnlHeaderBottom.Controls.Add(btnSync);
             pnlHeaderBottom.Controls.Add(btnAdmin);
             pnlHeaderBottom.Controls.Add(btnSearch);

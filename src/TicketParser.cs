@@ -168,19 +168,19 @@ namespace PrintBridge.Enterprise
                 && !IsVerifiedMatrixTripleta(upper))
                 return true;
 
-            int sCount = 0;
+            int reportFieldCount = 0;
 
-            if (Regex.IsMatch(upper, @"\bVENTAS?\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bPREMIOS?\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bANULADOS?\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bPAGADOS?\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bPORCEN(?:%|\b|\s*:)")) sCount++;
-            if (Regex.IsMatch(upper, @"\bPARTIC(?:%|\b|\s*:)")) sCount++;
-            if (Regex.IsMatch(upper, @"\bSALDO\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bCAJA\s*:")) sCount++;
-            if (Regex.IsMatch(upper, @"\bCOMISION(?:ES)?\s*:")) sCount++;
+            if (Regex.IsMatch(upper, @"\bVENTAS?\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bPREMIOS?\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bANULADOS?\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bPAGADOS?\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bPORCEN(?:%|\b|\s*:)")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bPARTIC(?:%|\b|\s*:)")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bSALDO\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bCAJA\s*:")) reportFieldCount++;
+            if (Regex.IsMatch(upper, @"\bCOMISION(?:ES)?\s*:")) reportFieldCount++;
 
-            if (sCount >= 3)
+            if (reportFieldCount >= 3)
             {
                 return true;
             }
@@ -638,12 +638,12 @@ namespace PrintBridge.Enterprise
                 {
                     DateTime date;
                     CultureInfo spanish = CultureInfo.GetCultureInfo("es-VE");
-                    string isoDate =
+                    string dateText =
                         datavoxDateLine.Groups[1].Value + " " +
                         datavoxDateLine.Groups[2].Value + " " +
                         datavoxDateLine.Groups[3].Value;
                     if (DateTime.TryParseExact(
-                        isoDate,
+                        dateText,
                         "d MMMM yyyy",
                         spanish,
                         DateTimeStyles.AllowWhiteSpaces,
