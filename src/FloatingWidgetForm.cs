@@ -296,8 +296,7 @@ namespace PrintBridge.Enterprise
             Controls.Add(pnlBottom);
 
             // Cargar estado y posición guardados
-            bool savedMini = ConfigManager.Current.WidgetMiniMode;
-            SetMiniMode(savedMini);
+            SetMiniMode(ConfigManager.Current.WidgetMiniMode);
 
             // Posición guardada o, por defecto, esquina inferior derecha
             PositionWidgetSafely();

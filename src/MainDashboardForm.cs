@@ -306,7 +306,7 @@ namespace PrintBridge.Enterprise
             lvFolders.Columns.Add("Estado", 100);
             pnlBody.Controls.Add(lvFolders);
 
-            // Added Settings Buttons next to Folders
+            // Buttons next to Folders
             Button btnAddFolder = new Button
             {
                 Text = "+ Añadir",
@@ -993,8 +993,7 @@ namespace PrintBridge.Enterprise
                         }
                         else
                         {
-                            var lst = ConfigManager.Current.WatchedFolders;
-                            if (!lst.Exists(delegate (WatchedFolderEntry x) { return x.SystemName.Equals(sName, StringComparison.OrdinalIgnoreCase); }))
+                            if (!ConfigManager.Current.WatchedFolders.Exists(delegate (WatchedFolderEntry x) { return x.SystemName.Equals(sName, StringComparison.OrdinalIgnoreCase); }))
                             {
                                 ConfigManager.Current.WatchedFolders.Add(new WatchedFolderEntry(sName, sPath));
                                 ConfigManager.Save();
@@ -1219,8 +1218,7 @@ namespace PrintBridge.Enterprise
             sb.AppendLine("Corte de papel: " + (ConfigManager.Current.CutPaperEnabled ? "SI" : "NO"));
             sb.AppendLine("================================");
 
-            var res = RawPrinterHelper.SendStringToPrinter(printer, sb.ToString(), ConfigManager.Current.CutPaperEnabled, "Test Print");
-            if (res)
+            if (RawPrinterHelper.SendStringToPrinter(printer, sb.ToString(), ConfigManager.Current.CutPaperEnabled, "Test Print"))
                 MessageBox.Show("Prueba de impresión enviada a " + printer, "Éxito", MessageBoxButtons.OK, MessageBoxIcon.Information);
             else
                 MessageBox.Show("Fallo al enviar impresión a " + printer, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

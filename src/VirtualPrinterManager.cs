@@ -129,9 +129,7 @@ namespace PrintBridge.Enterprise
                 if (!Directory.Exists(ticketsFolder)) Directory.CreateDirectory(ticketsFolder);
                 if (!File.Exists(ticketFile)) File.WriteAllText(ticketFile, "");
 
-                bool isAdmin = IsAdministrator();
-
-                if (!isAdmin)
+                if (!IsAdministrator())
                 {
                     RunElevatedInstaller(new string[] { cleanName }, customFolderPath);
                 }
@@ -141,8 +139,7 @@ namespace PrintBridge.Enterprise
                 }
 
                 // Register the ticket folder into PrintBridge so it starts watching immediately.
-                var existing = ConfigManager.Current.WatchedFolders;
-                if (!existing.Exists(x => x.SystemName.Equals(cleanName, StringComparison.OrdinalIgnoreCase)))
+                if (!ConfigManager.Current.WatchedFolders.Exists(x => x.SystemName.Equals(cleanName, StringComparison.OrdinalIgnoreCase)))
                 {
                     ConfigManager.Current.WatchedFolders.Add(new WatchedFolderEntry(cleanName, ticketsFolder));
                     ConfigManager.Save(null);
@@ -183,9 +180,7 @@ namespace PrintBridge.Enterprise
 
             try
             {
-                bool isAdmin = IsAdministrator();
-
-                if (!isAdmin)
+                if (!IsAdministrator())
                 {
                     RunElevatedInstaller(systems);
                 }
@@ -208,8 +203,7 @@ namespace PrintBridge.Enterprise
                 foreach (var sys in systems)
                 {
                     string folder = Path.Combine("C:\\TicketsVirtuales", sys);
-                    var existing = ConfigManager.Current.WatchedFolders;
-                    if (!existing.Exists(x => x.SystemName.Equals(sys, StringComparison.OrdinalIgnoreCase)))
+                    if (!ConfigManager.Current.WatchedFolders.Exists(x => x.SystemName.Equals(sys, StringComparison.OrdinalIgnoreCase)))
                         ConfigManager.Current.WatchedFolders.Add(new WatchedFolderEntry(sys, folder));
                 }
                 ConfigManager.Save(null);
