@@ -103,6 +103,10 @@ namespace PrintBridge.Enterprise
                     if (!Directory.Exists(todayDir)) return;
 
                     bool allSynced = true;
+                    // Una copia anulada del mismo ticket (anulación desde el POS) impide subir el original como vendido.
+                    HashSet<string> voided = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    foreach (TicketInfo v in DailyStatsHelper.ReadHistoryDay(todayDir))
+                        if (v.Anulado) voided.Add(v.Sistema + "|" + v.Serial);
                     string[] dirs = Directory.GetDirectories(todayDir);
                     foreach (string dir in dirs)
                     {
@@ -115,7 +119,7 @@ namespace PrintBridge.Enterprise
                             try
                             {
                                 TicketInfo t = TicketParser.ParseFile(file, sysName);
-                                if (!t.EsReporte && !TicketParser.IsReport(t.Contenido))
+                                if (!t.EsReporte && !TicketParser.IsReport(t.Contenido) && !voided.Contains(t.Sistema + "|" + t.Serial))
                                 {
                                     if (!SyncSingleTicketDirect(t)) allSynced = false;
                                     Thread.Sleep(50); // Pequeña pausa para no saturar el servidor

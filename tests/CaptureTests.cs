@@ -246,6 +246,29 @@ namespace PrintBridge.Tests
         }
 
         [Fact]
+        public void CloudSync_ForceSyncResendsTodayButNotTheOriginalOfAPosVoid()
+        {
+            FakeCloud.Main.Start();
+            Func<string, List<string>> posts = serial => FakeCloud.Main.Posts.Where(p => p.Contains("\"serial\":\"" + serial + "\"")).ToList();
+            using (var setup = new CaptureSetup())
+            {
+                File.WriteAllText(Path.Combine(setup.Watch, "ticket.txt"), CaptureSetup.Ticket("900001", "$ 4.00"));
+                File.WriteAllText(Path.Combine(setup.Watch, "b.txt"), CaptureSetup.Ticket("900002", "$ 2.00"));
+                Assert.NotNull(setup.WaitRaised("900001"));
+                Assert.NotNull(FakeCloud.Main.WaitForPost("\"serial\":\"900002\""));
+                // Anulación desde el POS: el histórico guarda HH-mm-ss_900001.txt y ticket.txt.anulado.
+                File.Move(Path.Combine(setup.Watch, "ticket.txt"), Path.Combine(setup.Watch, "ticket.txt.anulado"));
+                for (int i = 0; i < 150 && posts("900001").Count < 3; i++) Thread.Sleep(100); // alta, anulación en la carpeta y en el histórico
+
+                CloudSyncService.ForceSyncAllToday(setup.History);
+                for (int i = 0; i < 150 && posts("900002").Count < 2; i++) Thread.Sleep(100);
+                Thread.Sleep(1000);
+                Assert.Equal(2, posts("900002").Count);
+                Assert.Contains("\"anulado\":1", posts("900001").Last());
+            }
+        }
+
+        [Fact]
         public void TodaysTotals_LeaveOutVoidedTicketsAndReports()
         {
             using (var setup = new CaptureSetup())
